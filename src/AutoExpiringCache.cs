@@ -12,17 +12,17 @@ namespace Calvinex.Caching
     public class AutoExpiringCache<TKey, TItem> : Cache<TKey, Expirable<TItem>>, IDisposable where TItem : class
     {
         /// <summary>
-        /// Static, so every cache with the same type arguments shares this lock; Get and Push do
-        /// not take it.
+        /// The base's lock, so a scan and the Push, Get and Pop of callers never change the
+        /// cache at once.
         /// </summary>
-        private static object                                                                                              lockObject           = new();
+        private object                                                                                                     lockObject           => sync;
         private readonly        Timer                                                                                      _timer;
         /// <summary>
         /// Evaluated once per closed generic type, and decides whether listeners get copies of
         /// removed items or only a count.
         /// </summary>
         private static readonly bool                                                                                       _TItemSerialisable      = typeof(TItem).IsSerializable;
-        private static          IExpirationComparer<TItem>?                                                                _comparer;
+        private                 IExpirationComparer<TItem>?                                                                _comparer;
         private                 EventHandler?                                                                              onExpiredItemsCleared;
 
         /// <summary>
@@ -46,8 +46,7 @@ namespace Calvinex.Caching
             // Due time 0 runs the first scan at once, on a thread-pool thread; the period is in
             // milliseconds, so an interval of 15 gives 15000.
             _timer = new Timer(CleanExpiredItems, new object(), 0, cleanupInterval * 1000);
-            // _comparer is static, so building any cache with the same TItem replaces the comparer
-            // used by later pushes in every such cache.
+            // Each cache has its own comparer, the default until SetExpirationComparer is called.
             _comparer = new DefaultExpirationComparer<TItem>();
         }
 

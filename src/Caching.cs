@@ -25,7 +25,7 @@ namespace Calvinex.Caching
         }
 
         #region Lock declarations for thread safety
-        object sync = new object();
+        private protected object sync = new object();
         #endregion
 
         #region Public events

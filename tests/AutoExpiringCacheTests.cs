@@ -101,6 +101,39 @@ namespace Calvinex.Caching.Tests
         }
 
         [Fact]
+        public void PushingWhileTheTimerClearsIsSafe()
+        {
+            using (var cache = new AutoExpiringCache<int, string>(1, TimeSpan.FromMilliseconds(50)))
+            using (var cleared = new CountdownEvent(2))
+            {
+                cache.OnExpiredItemsCleared += (s, e) =>
+                {
+                    if (((string[])s!).Length > 0 && !cleared.IsSet) cleared.Signal();
+                };
+                var deadline = DateTime.UtcNow.AddSeconds(10);
+                for (int n = 0; !cleared.IsSet && DateTime.UtcNow < deadline; n++)
+                    cache.Push(n % 200000, "v" + n);
+
+                Assert.True(cleared.IsSet);
+            }
+        }
+
+        [Fact]
+        public void EachCacheKeepsItsOwnComparer()
+        {
+            using (var x = new AutoExpiringCache<string, string>(NoScan, TimeSpan.FromMilliseconds(100)))
+            {
+                x.SetExpirationComparer(new ExpiresWhenStale());
+                using (var y = new AutoExpiringCache<string, string>(NoScan, TimeSpan.FromMilliseconds(100)))
+                {
+                    x.Push("k", "v");
+                    Thread.Sleep(500);
+                    Assert.Equal("v", x.Get("k"));
+                }
+            }
+        }
+
+        [Fact]
         public void DisposeStopsTheTimer()
         {
             using (var scanned = new ManualResetEventSlim())
