@@ -104,17 +104,17 @@ namespace Calvinex.Caching.Tests
         public void PushingWhileTheTimerClearsIsSafe()
         {
             using (var cache = new AutoExpiringCache<int, string>(1, TimeSpan.FromMilliseconds(50)))
-            using (var cleared = new CountdownEvent(2))
             {
+                int clearings = 0;
                 cache.OnExpiredItemsCleared += (s, e) =>
                 {
-                    if (((string[])s!).Length > 0 && !cleared.IsSet) cleared.Signal();
+                    if (((string[])s!).Length > 0) Interlocked.Increment(ref clearings);
                 };
                 var deadline = DateTime.UtcNow.AddSeconds(10);
-                for (int n = 0; !cleared.IsSet && DateTime.UtcNow < deadline; n++)
+                for (int n = 0; Volatile.Read(ref clearings) < 2 && DateTime.UtcNow < deadline; n++)
                     cache.Push(n % 200000, "v" + n);
 
-                Assert.True(cleared.IsSet);
+                Assert.True(Volatile.Read(ref clearings) >= 2);
             }
         }
 
