@@ -9,7 +9,7 @@ namespace Calvinex.Caching
 {
     public abstract class Cache<TKey, TItem> where TItem : class
     {
-        protected readonly Dictionary<TKey, TItem> _cache;
+        protected readonly IDictionary<TKey, TItem> _cache;
         private EventHandler onItemAdding;
         private EventHandler onItemAdded;
         private EventHandler onItemRemoving;
@@ -22,6 +22,14 @@ namespace Calvinex.Caching
         public Cache()
         {
             _cache = new Dictionary<TKey, TItem>();
+        }
+
+        /// <summary>
+        /// Lets a subclass choose the store, such as one that keeps insertion order.
+        /// </summary>
+        private protected Cache(IDictionary<TKey, TItem> cache)
+        {
+            _cache = cache;
         }
 
         #region Lock declarations for thread safety
@@ -239,22 +247,21 @@ namespace Calvinex.Caching
     {
         public int MaxCacheSize { get; set; }
 
-        public SizeLimitedCache(int maximumItemsToStore = 100)
+        public SizeLimitedCache(int maximumItemsToStore = 100) : base(new OrderedDictionary<TKey, TItem>())
         {
             this.MaxCacheSize = maximumItemsToStore;
         }
 
         /// <summary>
-        /// These members hide the protected base ones to make them public. Eviction runs before the
-        /// insert even when the key is already present, so replacing an item can still drop another
-        /// entry.
+        /// These members hide the protected base ones to make them public. Eviction runs only when
+        /// the key is not yet present, so replacing an item drops no other entry.
         /// </summary>
         new public void Push(TKey key, TItem item)
         {
-            while (ItemsInCache >= MaxCacheSize)
+            while (ItemsInCache >= MaxCacheSize && !_cache.ContainsKey(key))
             {
-                // Removes the first entry in the dictionary's enumeration order, which is not
-                // guaranteed to be the oldest. Going through Pop raises the removal events.
+                // _cache keeps insertion order here, so the first entry is the oldest. Going through
+                // Pop raises the removal events.
                 Pop(_cache.ElementAt(0).Key);
             }
 

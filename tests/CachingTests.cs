@@ -68,5 +68,30 @@ namespace Calvinex.Caching.Tests
             Assert.Null(cache.Get("c"));
             Assert.Equal("2", cache.Get("b"));
         }
+
+        [Fact]
+        public void SizeLimitedCacheEvictsTheOldestAfterEarlierEvictions()
+        {
+            var cache = new SizeLimitedCache<string, string>(2);
+            foreach (var key in new[] { "a", "b", "c", "d", "e" })
+                cache.Push(key, key);
+
+            Assert.Null(cache.Get("b"));
+            Assert.Equal("d", cache.Get("d"));
+            Assert.Equal("e", cache.Get("e"));
+        }
+
+        [Fact]
+        public void SizeLimitedCacheReplacesWithoutEvicting()
+        {
+            var cache = new SizeLimitedCache<string, string>(2);
+            cache.Push("a", "1");
+            cache.Push("b", "2");
+            cache.Push("b", "new");
+
+            Assert.Equal(2, cache.ItemsInCache);
+            Assert.Equal("1", cache.Get("a"));
+            Assert.Equal("new", cache.Get("b"));
+        }
     }
 }
