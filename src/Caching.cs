@@ -109,10 +109,10 @@ namespace Calvinex.Caching
             lock (sync)
             {
                 // Get takes the same lock again from inside this one, which Monitor allows on one
-                // thread, so its events run while the lock is held. A null result means the key is
-                // absent, so Add cannot throw here.
+                // thread, so its events run while the lock is held. A null result can also be a key
+                // stored with a null item, so Add is used only when the key is absent.
                 var prevItem = Get(key);
-                if (prevItem == null)
+                if (prevItem == null && !_cache.ContainsKey(key))
                     _cache.Add(key, item);
                 else
                     _cache[key] = item;
