@@ -189,10 +189,10 @@ namespace Calvinex.Caching
 
     internal class DefaultExpirationComparer<T> : IExpirationComparer<T>
     {
-        public bool IsExpired(Expirable<T> item)
+        public bool IsExpired(Expirable<T> container)
         {
             // Expired only once the sliding deadline is strictly in the past.
-            return item.Expires < DateTime.UtcNow;
+            return container.Expires < DateTime.UtcNow;
         }
     }
 
