@@ -137,7 +137,7 @@ namespace Calvinex.Caching
         /// </summary>
         /// <param name="key">The item key</param>
         /// <param name="item">The item to cache</param>
-        public new void Push(TKey key, TItem item)
+        public void Push(TKey key, TItem item)
         {
             // The lifetime and comparer in effect now go with the entry, so changing
             // ItemTimeToLive later does not change entries already pushed.
